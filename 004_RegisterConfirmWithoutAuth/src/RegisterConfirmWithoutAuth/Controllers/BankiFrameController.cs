@@ -1,0 +1,35 @@
+using System;
+using System.Text;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using RegisterConfirmWithoutAuth.Models;
+
+namespace RegisterConfirmWithoutAuth.Controllers
+{
+    public class BankiFrameController : Controller
+    {
+        //Action for the BankiFrame view, displays the iframe that lets the user visit the bank website, and sets the view data values.
+        public IActionResult Index()
+        {
+            //Binding the acsUrl, Cavv and Md to the returned register API response.
+            var bankiFrame = new BankiFrame
+            {
+                ACSURL = HttpContext.Session.GetString("R3"),
+                PAReq = HttpContext.Session.GetString("R4"),
+                MD = HttpContext.Session.GetString("R5"),
+            };
+
+            //Storing message for display on the page.
+            ViewBag.Message = bankiFrame;
+
+            //Setting the static values for the term url to used in the confirm API request
+            TermURLController.username = HttpContext.Session.GetString("Username");
+            TermURLController.password = HttpContext.Session.GetString("Password");
+            TermURLController.vendorId = HttpContext.Session.GetString("VendorID");
+            TermURLController.txcode = HttpContext.Session.GetString("TxCode");
+            TermURLController.amount = HttpContext.Session.GetString("Amount");
+
+            return View();
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Xml;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
+
+namespace RegisterConfirmWithoutAuth.Controllers
+{
+    public class TermURLController : Controller
+    {
+        public static string username;
+        public static string password;
+        public static string vendorId;
+        public static string txcode;
+        public static string amount;
+
+        [HttpPost]
+        public IActionResult index(string PaRes)
+        {
+            string username = HttpContext.Session.GetString("Username");
+            string password = HttpContext.Session.GetString("Password");
+            string vendorId = HttpContext.Session.GetString("VendorID");
+            string txcode = HttpContext.Session.GetString("TxCode");
+
+            #region Construct Token Object
+
+            // Now that we have the Webrequest object we need to format it to the acquirer example.
+
+            // Create the POST request
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://staging.gateway.example/acqapi/service.ashx");
+
+            // POST required values
+
+            string poststr = "username=" + username;
+            poststr += "&password=" + password;
+            poststr += "&messageId=" + Guid.NewGuid();
+            poststr += "&ApiSignature=confirm";
+            poststr += "&Data=" + WebUtility.UrlEncode(@"
+            <R>
+                <R1>" + PaRes + @"</R1>
+                <R2>" + txcode + @"</R2>
+                <R3>" + vendorId + @"</R3>
+            </R>");
+
+            webRequest.Method = "POST";
+            webRequest.ContentType = "application/x-www-form-urlencoded";
+
+            //convert the POST body to a byte arrayav
+            byte[] byteArray = Encoding.UTF8.GetBytes(poststr);
+            // Get the request stream.
+            Stream dataStream = webRequest.GetRequestStream();
+            dataStream.Write(byteArray, 0, byteArray.Length);
+            // Close the Stream object.
+            dataStream.Close();
+
+            #endregion
+
+            #region Submit Web Request
+
+            //Retrieve Web Response
+            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            string s = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml(s);
+
+            XmlNodeList R1 = xml.GetElementsByTagName("R1");
+            XmlNodeList R2 = xml.GetElementsByTagName("R2");
+
+            if (R1[0].InnerText == "0008") // Confirmation Received
+            {
+                ViewBag.DynamicCode = @"
+	            <div style='color:black;padding:10px;'>
+	                <p style='font-weight: 400;font-size: 20px;'>
+	                    <u><b>0008 - Confirmation Received</b></u>, Confirmation Notification Will Be Sent To The Notification URL
+                    </p>
+                </div>";
+            }
+            else if (R1[0].InnerText == "0044") // Transaction Successful
+            {
+                ViewBag.DynamicCode = @"
+	            <div style='color:black;padding:10px;'>
+	                <p style='font-weight: 400;font-size: 20px;'>
+	                    <u><b>0044 - Successful Transaction</b></u>
+                    </p>
+                </div>";
+            }
+            else // An Error Occurred
+            {
+                ViewBag.DynamicCode = @"
+                <div style='color:black;padding:10px;'>
+	                <p style='font-weight: 400;font-size: 20px;'>
+		                <u><b>An Error Occurred!</b></u>
+		                <hr>
+		                <br>
+		                <b>Error Code</b>: <u>" + R1[0].InnerText + @"</u>
+		                <br>
+		                <b>Error Description</b>: <u>" + R2[0].InnerText + @"</u>
+	                </p>
+                </div>";
+            }
+
+            #endregion
+
+            return View();
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using SaleWithPreAuth.Models;
+
+namespace SaleWithPreAuth.Controllers
+{
+    public class BankiFrameController : Controller
+    {
+        public IActionResult Index()
+        {
+            var nliModel = new BankiFrame()
+            {
+                ACSURL = HttpContext.Session.GetString("R3"),
+                PAReq = HttpContext.Session.GetString("R4"),
+                MD = HttpContext.Session.GetString("R5")
+            };
+            ViewBag.Message = nliModel;
+
+            TermURLController.username = HttpContext.Session.GetString("Username");
+            TermURLController.password = HttpContext.Session.GetString("Password");
+            TermURLController.vendorId = HttpContext.Session.GetString("VendorID");
+            TermURLController.txcode = HttpContext.Session.GetString("TxCode");
+
+            return View();
+        }
+    }
+}

@@ -1,0 +1,117 @@
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Xml;
+using Microsoft.AspNetCore.Mvc;
+
+namespace SaleWithDCC.Controllers
+{
+    public class TermURLController : Controller
+    {
+        public static string username;
+        public static string password;
+        public static string vendorId;
+        public static string txcode;
+
+        [HttpPost]
+        public IActionResult index(string PaRes)
+        {
+
+            HttpWebRequest httpwebrequest = (HttpWebRequest)WebRequest.Create("https://staging.paygateway.example/acqapi/service.ashx");
+
+            /*
+             * Creating Request Body
+             */
+
+            string requestbody = "username=" + TermURLController.username;
+            requestbody = requestbody + "&password=" + TermURLController.password;
+            requestbody = requestbody + "&messageId=" + System.Guid.NewGuid().ToString();
+
+            requestbody += "&ApiSignature=confirm";
+
+            requestbody = requestbody + "&Data=" + System.Net.WebUtility.UrlEncode(@"
+            <R>
+                <R1>" + System.Security.SecurityElement.Escape(PaRes) + @"</R1>
+                <R2>" + System.Security.SecurityElement.Escape(TermURLController.txcode) + @"</R2>
+                <R3>" + System.Security.SecurityElement.Escape(TermURLController.vendorId) + @"</R3>
+            </R>");
+
+            httpwebrequest.Method = "POST";
+            httpwebrequest.ContentType = "application/x-www-form-urlencoded";
+
+            byte[] byteData = UTF8Encoding.UTF8.GetBytes(requestbody);
+
+            Stream postStream = httpwebrequest.GetRequestStream();
+
+            postStream.Write(byteData, 0, byteData.Length);
+            postStream.Close();
+
+
+            /*
+             *  Geting response
+             */
+
+            HttpWebResponse response = (HttpWebResponse)httpwebrequest.GetResponse();
+            string xmlRes = new StreamReader(response.GetResponseStream()).ReadToEnd();
+
+            XmlDocument XmlResObj = new XmlDocument();
+            XmlResObj.XmlResolver = null;
+            XmlResObj.LoadXml(xmlRes);
+
+            XmlNodeList RTCodeList = XmlResObj.GetElementsByTagName("R1");
+            XmlNodeList RTextList = XmlResObj.GetElementsByTagName("R2");
+
+            /*
+             *  if response was successful the process of registering 
+             *  dcc tx and confirm the registered tx's with acquirer bank is over
+             *  r1 must be 0008
+             */
+
+            if (RTCodeList[0].InnerText == "0008")
+            {
+                ViewBag.DynamicCode = @"
+	            <div style='color:black;padding:10px;'>
+	                <p style='font-weight: 400;font-size: 20px;'>
+	                    <u><b>0008 - Confirmation Received</b></u>, Confirmation Notification Will Be Sent To The Notification URL
+                    </p>
+                </div>";
+            }
+
+            /*
+             * If the projection of the transaction is successful the process of authorization 
+             * that will get their confirmations together at the end of the day over the vendor 
+             * settlement process is yet to come so Response Code 0044 is shown here in view
+             */
+
+            else if (RTCodeList[0].InnerText == "0044")
+            {
+                ViewBag.DynamicCode = @"
+	            <div style='color:black;padding:10px;'>
+	                <p style='font-weight: 400;font-size: 20px;'>
+	                    <u><b>0044 - Successful Transaction</b></u>
+                    </p>
+                </div>";
+            }
+
+            /*
+            * In other cases error will be shown up to the user
+            */
+            else
+            {
+                ViewBag.DynamicCode = @"
+                <div style='color:black;padding:10px;'>
+	                <p style='font-weight: 400;font-size: 20px;'>
+		                <u><b>An Error Occurred!</b></u>
+		                <hr>
+		                <br>
+		                <b>Error Code</b>: <u>" + RTCodeList[0].InnerText + @"</u>
+		                <br>
+		                <b>Error Description</b>: <u>" + RTextList[0].InnerText + @"</u>
+	                </p>
+                </div>";
+            }
+
+            return View();
+        }
+    }
+}
