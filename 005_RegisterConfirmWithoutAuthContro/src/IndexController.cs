@@ -58,7 +58,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             HttpContext.Session.SetString("Amount", TotalAmount);
 
             //INFO: Create Web Request
-            var Request = (HttpWebRequest)WebRequest.Create("https://staging.gateway.example/acqapi/service.ashx");
+            var Request = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //INFO: Create API Request - URL Encoded
             var RequestData = "username=" + HttpContext.Session.GetString("Username");

@@ -25,7 +25,7 @@ namespace RegisterConfirmWithoutAuth
                 options.IdleTimeout = System.TimeSpan.FromMinutes(1);
             });
 
-            services.AddMvc();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.

@@ -29,7 +29,7 @@ namespace WebApplication2
                 options.IdleTimeout = TimeSpan.FromMinutes(1);
             });
 
-            services.AddMvc();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.

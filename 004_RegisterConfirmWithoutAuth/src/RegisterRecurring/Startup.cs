@@ -28,7 +28,7 @@ namespace RegisterRecurring
             });
             /*** REQUIRED FOR SESSION ****/
 
-            services.AddMvc();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline

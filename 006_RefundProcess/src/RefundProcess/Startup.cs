@@ -25,7 +25,7 @@ namespace RefundProcess
             {
                 options.IdleTimeout = TimeSpan.FromMinutes(1);//You can set Time   
             });
-            services.AddMvc();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.

@@ -55,7 +55,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             HttpContext.Session.SetString("Amount", Amount);
             
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; // Stronger secure connection is required to connect to gateway.
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://staging.gateway.example/acqapi/service.ashx");
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
             UTF8Encoding encoding = new UTF8Encoding();
             string requestString = "username=" + HttpContext.Session.GetString("Username");
             requestString = requestString + "&password=" + HttpContext.Session.GetString("Password");

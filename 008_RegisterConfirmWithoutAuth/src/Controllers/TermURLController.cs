@@ -23,13 +23,20 @@ namespace RegisterConfirmWithoutAuth.Controllers
         public static String txcode;
         public static String amount;
 
+        private IConfiguration _configuration;
+
+        public TermURLController(IConfiguration Configuration)
+        {
+            _configuration = Configuration;
+        }
+
 		[HttpPost]
         public IActionResult index(String PaRes)
         {
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; // Stronger secure connection is required to connect to gateway.
-                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://staging.gateway.example/acqapi/service.ashx");
+                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
                 UTF8Encoding encoding = new UTF8Encoding();
                 string requestString = "username=" + username;
                 requestString = requestString + "&password=" + password;

@@ -25,7 +25,7 @@ namespace RegisterToken
             {
                 options.IdleTimeout = TimeSpan.FromMinutes(1); //Set session timeout to 1 minute
             });
-            services.AddMvc();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.

@@ -24,7 +24,7 @@ namespace RegisterRecurring
                 options.IdleTimeout = TimeSpan.FromMinutes(1);
             });
 
-            services.AddMvc();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
         }
 
         public void Configure(IApplicationBuilder app, IHostingEnvironment env)

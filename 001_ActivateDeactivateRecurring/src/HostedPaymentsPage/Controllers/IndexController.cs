@@ -30,7 +30,7 @@ namespace HostedPaymentsPage.Controllers
 
             HttpContext.Session.SetString("Username", _configuration["APIDetails:Username"]);
             HttpContext.Session.SetString("Password", _configuration["APIDetails:Password"]);
-            string targetURI = "https://staging.gateway.example/acqapi/service.ashx";
+            string targetURI = _configuration["APIDetails:ServiceURL"];
 
 			HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(targetURI);
 			string postData = "username=" + HttpContext.Session.GetString("Username");

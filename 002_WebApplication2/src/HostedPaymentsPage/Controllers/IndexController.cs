@@ -43,7 +43,7 @@ namespace HostedPaymentsPage.Controllers
 
             // Create Service Protocol
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://staging.gateway.example/acqapi/service.ashx"); // Remember to keep the .ashx extension
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]); // Remember to keep the .ashx extension
 
             // Encoding for the PostData
             var encoding = new UTF8Encoding();

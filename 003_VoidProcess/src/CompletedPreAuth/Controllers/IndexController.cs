@@ -35,7 +35,7 @@ namespace CompletedPreAuth.Controllers
             HttpContext.Session.SetString("Password", _configuration["APIDetails:Password"]);
             HttpContext.Session.SetString("VendorID", _configuration["APIDetails:VendorID"]);
 
-            var request =(HttpWebRequest)WebRequest.Create("https://staging.daldelia.com/acqapi/service.ashx");
+            var request =(HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             string postData = "username=" + HttpContext.Session.GetString("Username");
             postData 		+= "&password=" + HttpContext.Session.GetString("Password");

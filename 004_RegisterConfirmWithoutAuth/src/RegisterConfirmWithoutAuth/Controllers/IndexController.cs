@@ -39,7 +39,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             HttpContext.Session.SetString("Amount", amount);
 
 
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://staging.daldelia.com/acqapi/service.ashx");
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //Setup our standard API request
             string requestContent = "username=" + HttpContext.Session.GetString("Username");

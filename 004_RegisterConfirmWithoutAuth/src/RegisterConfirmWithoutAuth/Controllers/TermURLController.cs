@@ -4,6 +4,7 @@ using System.Net;
 using System.Security;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 using System.Xml;
 
 namespace RegisterConfirmWithoutAuth.Controllers
@@ -17,10 +18,17 @@ namespace RegisterConfirmWithoutAuth.Controllers
         public static string txcode;
         public static string amount;
 
+        private IConfiguration _configuration;
+
+        public TermURLController(IConfiguration Configuration)
+        {
+            _configuration = Configuration;
+        }
+
         [HttpPost]
         public IActionResult index(string PaRes)
         {
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://staging.daldelia.com/acqapi/service.ashx");
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //Setup API Request
             string requestContent = "username=" + username;

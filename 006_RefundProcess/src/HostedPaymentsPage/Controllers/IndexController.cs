@@ -33,7 +33,7 @@ namespace HostedPaymentsPage.Controllers
             HttpContext.Session.SetString("VendorID", _configuration["APIDetails:VendorID"]);
             HttpContext.Session.SetString("NotificationURL", _configuration["APIDetails:NotificationURL"]);
 
-            HttpWebRequest PaymentRequest = (HttpWebRequest)WebRequest.Create("https://staging.daldelia.com/acqapi/service.ashx");
+            HttpWebRequest PaymentRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
             string PRParams = "username=" + HttpContext.Session.GetString("Username");
             PRParams += "&password=" + HttpContext.Session.GetString("Password");
 

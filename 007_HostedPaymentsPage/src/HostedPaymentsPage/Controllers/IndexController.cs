@@ -44,7 +44,7 @@ namespace HostedPaymentsPage.Controllers
             string CallbackReference = Guid.NewGuid().ToString();
 
             //Create request to daldeLia
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(@"https://staging.daldelia.com/acqapi/service.ashx");
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
             UTF8Encoding encoding = new UTF8Encoding();
 
             //The API 'Username' and 'Password' are read from the session, filled from the configuration above

@@ -33,7 +33,7 @@ namespace HostedPaymentsPage.Controllers
             string guid = Guid.NewGuid().ToString();
 
             //Define XMLHTTPRequest
-            HttpWebRequest xmlHttpRequest = (HttpWebRequest)WebRequest.Create("https://staging.daldelia.com/acqapi/service.ashx");
+            HttpWebRequest xmlHttpRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //Encode UTF8
             var data = new UTF8Encoding();

@@ -60,7 +60,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             // Now that we have the Webrequest object we need to format it to the acquirer example.
 
             // Create the POST request
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://staging.gateway.example/acqapi/service.ashx");
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             // POST required values
 

@@ -17,6 +17,13 @@ namespace RegisterConfirmWithoutAuth.Controllers
         public static string txcode;
         public static string amount;
 
+        private IConfiguration _configuration;
+
+        public TermURLController(IConfiguration Configuration)
+        {
+            _configuration = Configuration;
+        }
+
         [HttpPost]
         public IActionResult index(string PaRes)
         {
@@ -30,7 +37,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             // Now that we have the Webrequest object we need to format it to the acquirer example.
 
             // Create the POST request
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("https://staging.gateway.example/acqapi/service.ashx");
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             // POST required values
 

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 using System;
 using System.IO;
 using System.Net;
@@ -14,11 +15,18 @@ namespace SaleWithPreAuth.Controllers
         public static string vendorId;
         public static string txcode;
 
+        private IConfiguration _configuration;
+
+        public TermURLController(IConfiguration Configuration)
+        {
+            _configuration = Configuration;
+        }
+
         [HttpPost]
         public IActionResult index(string PaRes)
         {
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(
-                "https://staging.daldelia.com/acqapi/service.ashx"
+                _configuration["APIDetails:ServiceURL"]
             );
 
             string POST_DATA = "username=" + username;

@@ -46,7 +46,7 @@ namespace SaleWithDCC.Controllers
             HttpContext.Session.SetString("TxCode", Guid.NewGuid().ToString());
 
             //driven by api acquiring stage. Staging Area
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://staging.acquirer.example/acqapi/service.ashx");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             // assembles the latest DCC Rate
             string dcc_request_postdata = "username=" + _configuration["APIDetails:Username"];
@@ -101,7 +101,7 @@ namespace SaleWithDCC.Controllers
                 string RateToken = r3[0].InnerText;
 
                 //driven by api acquiring stage. Staging Area
-                HttpWebRequest register = (HttpWebRequest)WebRequest.Create("https://staging.acquirer.example/acqapi/service.ashx");
+                HttpWebRequest register = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
                 string post_data = "username=" + HttpContext.Session.GetString("Username");
                 post_data += "&password=" + HttpContext.Session.GetString("Password");

@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 using System.Xml;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 
 namespace SaleWithDCC.Controllers
 {
@@ -13,11 +14,18 @@ namespace SaleWithDCC.Controllers
         public static string vendorId;
         public static string txcode;
 
+        private IConfiguration _configuration;
+
+        public TermURLController(IConfiguration Configuration)
+        {
+            _configuration = Configuration;
+        }
+
         [HttpPost]
         public IActionResult index(string PaRes)
         {
 
-            HttpWebRequest httpwebrequest = (HttpWebRequest)WebRequest.Create("https://staging.paygateway.example/acqapi/service.ashx");
+            HttpWebRequest httpwebrequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             /*
              * Creating Request Body
