@@ -55,7 +55,7 @@ namespace HostedPaymentsPage.Controllers
             PostData += "&messageId=" + System.Guid.NewGuid().ToString() + "";
 
             // Set the ApiSignature value
-            PostData += "&ApiSignature=YOUR_API_SIGNATURE";
+            PostData += "&ApiSignature=clear";
 
             // Form values are XML-escaped before going inside R, and the whole document is then
             // URL-encoded as one form field.
