@@ -164,6 +164,16 @@ namespace JobTests
             return await Submit(await Submit(acs, ("code", code)));
         }
 
+        // Sells 1000 through the amount form of the application at url (010) with the test card and
+        // its secure code; returns the sale's TxCode.
+        public async Task<string> Sale(string url)
+        {
+            string page = await Post(url, ("TotalAmount", "1000"));
+            string txCode = Match(page, "Transaction Code</b>: <u>([^<]*)</u>");
+            Assert.Contains("0044 - Successful Transaction", await SecureCode(page, "1234"));
+            return txCode;
+        }
+
         public static string Match(string html, string pattern)
         {
             var match = Regex.Match(html, pattern, RegexOptions.Singleline);

@@ -54,11 +54,9 @@ namespace JobTests
         [Fact]
         public async Task ARefundAboveWhatIsLeftIsRefused()
         {
-            string page = await _browser.Post(_apps.Url("010"), ("TotalAmount", "1000"));
-            string txCode = Browser.Match(page, "Transaction Code</b>: <u>([^<]*)</u>");
-            await _browser.SecureCode(page, "1234");
+            string txCode = await _browser.Sale(_apps.Url("010"));
             Assert.Contains("0054 Successful Refund", await _browser.Post(_apps.Url("006"), ("TxCode", txCode), ("TotalAmount", "600"), ("Reason", "Part")));
-            page = await _browser.Post(_apps.Url("006"), ("TxCode", txCode), ("TotalAmount", "600"), ("Reason", "Rest"));
+            string page = await _browser.Post(_apps.Url("006"), ("TxCode", txCode), ("TotalAmount", "600"), ("Reason", "Rest"));
             Assert.Contains("An error occurred.</u> Error: The amount is above what is left to refund.", page);
         }
 

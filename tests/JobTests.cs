@@ -14,15 +14,6 @@ namespace JobTests
             _apps = apps;
         }
 
-        // A sale of 010 with the test card and its secure code; returns its TxCode.
-        private async Task<string> Sale(string amount)
-        {
-            string page = await _browser.Post(_apps.Url("010"), ("TotalAmount", amount));
-            string txCode = Browser.Match(page, "Transaction Code</b>: <u>([^<]*)</u>");
-            Assert.Contains("0044 - Successful Transaction", await _browser.SecureCode(page, "1234"));
-            return txCode;
-        }
-
         // 004 registers a sale with recurring billing on its first page; returns the Recurring ID.
         private async Task<string> RecurringSale()
         {
@@ -44,7 +35,7 @@ namespace JobTests
         [Fact]
         public async Task Job02_ClearsAPayment()
         {
-            string txCode = await Sale("1000");
+            string txCode = await _browser.Sale(_apps.Url("010"));
             string page = await _browser.Post(_apps.Url("002"), ("TxCode", txCode), ("TotalAmount", "1000"));
             Assert.Contains("0044 Successful Transaction, Payment Cleared!", page);
             Assert.Contains(txCode, page);
@@ -53,7 +44,7 @@ namespace JobTests
         [Fact]
         public async Task Job03_CompletesAPreAuthorisedPayment()
         {
-            string txCode = await Sale("1000");
+            string txCode = await _browser.Sale(_apps.Url("010"));
             Assert.Contains("Pre-Auth Completed!", await _browser.Post(_apps.Url("003"), ("TotalAmount", "1000"), ("TxCode", txCode)));
         }
 
@@ -77,7 +68,7 @@ namespace JobTests
         [Fact]
         public async Task Job06_RefundsAndReceivesTheNotification()
         {
-            string txCode = await Sale("1000");
+            string txCode = await _browser.Sale(_apps.Url("010"));
             string page = await _browser.Post(_apps.Url("006"), ("TxCode", txCode), ("TotalAmount", "400"), ("Reason", "Damaged"));
             Assert.Contains("0054 Successful Refund", page);
             _apps.WaitFor("006", "<TxCode>" + txCode + "</TxCode>");
@@ -112,7 +103,7 @@ namespace JobTests
         [Fact]
         public async Task Job10_SellsThrough3DSecure()
         {
-            Assert.NotEmpty(await Sale("1000"));
+            Assert.NotEmpty(await _browser.Sale(_apps.Url("010")));
         }
 
         [Fact]

@@ -50,7 +50,18 @@ namespace Gateway.Controllers
                 throw new Refusal("1001", "The username or password is wrong.");
             if (string.IsNullOrEmpty(messageId) || !_state.MessageIds.Add(messageId))
                 throw new Refusal("1002", "The messageId is missing or was used before.");
-            if (!new[] { "register", "confirm", "clear", "refund", "deactivaterecurringbilling", "registertoken", "registerpaybytoken", "DccQuery" }.Contains(signature))
+            var handlers = new Dictionary<string, Func<XElement, XElement>>
+            {
+                ["register"] = Register,
+                ["confirm"] = Confirm,
+                ["clear"] = Clear,
+                ["refund"] = Refund,
+                ["deactivaterecurringbilling"] = RecurringBilling,
+                ["registertoken"] = RegisterToken,
+                ["registerpaybytoken"] = RegisterPayByToken,
+                ["DccQuery"] = DccQuery
+            };
+            if (signature == null || !handlers.TryGetValue(signature, out Func<XElement, XElement> handler))
                 throw new Refusal("1003", "Unknown ApiSignature.");
             XElement r;
             try
@@ -61,18 +72,7 @@ namespace Gateway.Controllers
             {
                 throw new Refusal("1004", "Data is not well-formed XML.");
             }
-
-            switch (signature)
-            {
-                case "register": return Register(r);
-                case "confirm": return Confirm(r);
-                case "clear": return Clear(r);
-                case "refund": return Refund(r);
-                case "deactivaterecurringbilling": return RecurringBilling(r);
-                case "registertoken": return RegisterToken(r);
-                case "registerpaybytoken": return RegisterPayByToken(r);
-                default: return DccQuery(r);
-            }
+            return handler(r);
         }
 
         private XElement Register(XElement r)
