@@ -157,9 +157,12 @@ namespace JobTests
 
         // The 3-D Secure steps of a page that shows the BankiFrame: the frame's form to the ACS
         // page, the secure code, and the answer page's form back to the application's TermURL.
-        public async Task<string> SecureCode(string html, string code)
+        public async Task<string> SecureCode(string html, string code) => await Authenticate(await Frame(html), code);
+
+        // The same steps from the frame's page on, for a frame that was loaded before.
+        public async Task<string> Authenticate(string frame, string code)
         {
-            string acs = await Submit(await Frame(html));
+            string acs = await Submit(frame);
             Assert.Contains("Secure code", acs);
             return await Submit(await Submit(acs, ("code", code)));
         }

@@ -30,13 +30,15 @@ namespace JobTests
 
         // 011 asks for its DCC rate first, so the refusal is the rate query's, on its outer panel.
         [Theory]
-        [InlineData("005")]
-        [InlineData("007")]
-        [InlineData("010")]
-        [InlineData("011")]
-        public async Task AnAmountThatIsNotAWholeNumberIsRefused(string app)
+        [InlineData("005", "10.50")]
+        [InlineData("007", "10.50")]
+        [InlineData("010", "10.50")]
+        [InlineData("011", "10.50")]
+        [InlineData("005", "")]
+        [InlineData("010", "")]
+        public async Task AnAmountThatIsNotAWholeNumberIsRefused(string app, string amount)
         {
-            string page = await _browser.Post(_apps.Url(app), ("TotalAmount", "10.50"));
+            string page = await _browser.Post(_apps.Url(app), ("TotalAmount", amount));
             Assert.Contains("an error occurred", page, StringComparison.OrdinalIgnoreCase);
             Assert.Contains("The amount must be a whole number of minor units above 0.", page);
         }

@@ -73,6 +73,9 @@ namespace JobTests
             Assert.Contains("0054 Successful Refund", page);
             _apps.WaitFor("006", "<TxCode>" + txCode + "</TxCode>");
             _apps.WaitFor("006", "POST " + _apps.Url("006") + "/Notification/ - 200");
+            page = await _browser.Post(_apps.Url("006"), ("TxCode", txCode), ("TotalAmount", "100"), ("Reason", "Lid & box returned"));
+            Assert.Contains("0054 Successful Refund", page);
+            _apps.WaitFor("006", "<Reason>Lid &amp; box returned</Reason>");
         }
 
         [Fact]
@@ -111,6 +114,22 @@ namespace JobTests
         {
             string page = await _browser.Post(_apps.Url("SaleWithPreAuth"), ("TotalAmount", "1000"));
             Assert.Contains("0044 - Successful Transaction</b></u>, Pre-Auth Successful", await _browser.SecureCode(page, "1234"));
+        }
+
+        // A second shopper's frame loads before the first shopper enters the secure code; each
+        // confirm still goes out with its own sale.
+        [Theory]
+        [InlineData("004", null)]
+        [InlineData("008", null)]
+        [InlineData("SaleWithPreAuth", "1000")]
+        [InlineData("011", "1000")]
+        public async Task TwoShoppersAtOnceEachConfirmTheirOwnSale(string app, string amount)
+        {
+            var other = new Browser();
+            Func<Browser, Task<string>> open = browser => amount == null ? browser.Get(_apps.Url(app)) : browser.Post(_apps.Url(app), ("TotalAmount", amount));
+            string frame = await _browser.Frame(await open(_browser));
+            Assert.Contains("Successful Transaction", await other.SecureCode(await open(other), "1234"));
+            Assert.Contains("Successful Transaction", await _browser.Authenticate(frame, "1234"));
         }
 
         [Fact]

@@ -54,15 +54,15 @@ namespace RegisterConfirmWithoutAuth.Controllers
             // only ever holds the code of the latest attempt; the page prints it in every branch.
             HttpContext.Session.SetString("TxCode", System.Guid.NewGuid().ToString());
             // The amount is stored exactly as posted, with no parsing or range check; a null or
-            // empty amount goes to the gateway as is.
-            HttpContext.Session.SetString("Amount", TotalAmount);
+            // empty amount goes to the gateway as an empty one.
+            HttpContext.Session.SetString("Amount", TotalAmount ?? "");
 
             //INFO: Create Web Request
             var Request = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //INFO: Create API Request - URL Encoded
-            var RequestData = "username=" + HttpContext.Session.GetString("Username");
-            RequestData += "&password=" + HttpContext.Session.GetString("Password");
+            var RequestData = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            RequestData += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             // A fresh GUID is sent on every post, so resubmitting the form yields a new message id
             // rather than a repeat of the last one.
             RequestData += "&messageId=" + System.Guid.NewGuid().ToString(); //INFO: Can Use Transaction Code (If Static, Duplicates Which Effects All Further Transactions)
@@ -136,8 +136,8 @@ namespace RegisterConfirmWithoutAuth.Controllers
             DataStream.Close();
 
             //INFO: Get Response
-            HttpWebResponse Response = (HttpWebResponse)Request.GetResponse();
-            StreamReader sr = new StreamReader(Response.GetResponseStream());
+            using HttpWebResponse Response = (HttpWebResponse)Request.GetResponse();
+            using StreamReader sr = new StreamReader(Response.GetResponseStream());
             var ResponseDataRaw = sr.ReadToEnd();
 
             //INFO: Load Response Data Into Struct
@@ -218,8 +218,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             }
             else //INFO: Else, An Error Occurred
             {
-                // R1 and R2 are written into the HTML unencoded, so the error text appears exactly
-                // as the gateway sent it.
+                // R2 is HTML-encoded, so the error text appears exactly as the gateway sent it.
                 ViewBag.DynamicCode = @"
                 <div style='color:black;padding:10px;'>" +
                     "<p style='font-weight: 400;font-size: 20px;'>" +
@@ -228,7 +227,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
                         "<br>" +
                         "<b>Error Code</b>: <u>" + r1[0].InnerText + "</u>" +
                         "<br>" +
-                        "<b>Error Description</b>: <u>" + r2[0].InnerText + "</u>" +
+                        "<b>Error Description</b>: <u>" + WebUtility.HtmlEncode(r2[0].InnerText) + "</u>" +
                     "</p>" +
                 "</div>" +
                 "<button onclick='window.location = window.location.href.split(\"?\")[0];'>Home</button>";

@@ -32,13 +32,6 @@ namespace RegisterConfirmWithoutAuth.Controllers
             
             ViewBag.Message = model;
 
-            TermURLController.username = HttpContext.Session.GetString("Username");
-            TermURLController.password = HttpContext.Session.GetString("Password");
-            TermURLController.vendorId = HttpContext.Session.GetString("VendorID");
-            
-            TermURLController.txcode = HttpContext.Session.GetString("TxCode");
-            TermURLController.amount = HttpContext.Session.GetString("Amount");
-            
             return View();
         }
     }

@@ -31,7 +31,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             // 840 - US Dollars (USD)
             String CurrencyCode = "978"; 
 
-            String TermURL = "http://localhost/SDK-PHP/RegisterConfirmClearProcess/RegisterConfirmWithoutAuth/NotificationHandler.php";
+            String TermURL = Request.Scheme + "://" + Request.Host + "/TermURL/";
 
 
             // The below variables are used for testing purposes.
@@ -57,8 +57,8 @@ namespace RegisterConfirmWithoutAuth.Controllers
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; // Stronger secure connection is required to connect to gateway.
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
             UTF8Encoding encoding = new UTF8Encoding();
-            string requestString = "username=" + HttpContext.Session.GetString("Username");
-            requestString = requestString + "&password=" + HttpContext.Session.GetString("Password");
+            string requestString = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            requestString = requestString + "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             requestString = requestString + "&messageId=" + Guid.NewGuid().ToString();
             requestString = requestString + "&ApiSignature=register";
             requestString = requestString   + "&Data=" + WebUtility.UrlEncode("<R>\r\n" +
@@ -128,7 +128,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             requestStream.Write(data, 0, data.Length);
             requestStream.Close();
         
-            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
             
             String responseString = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
             
@@ -167,12 +167,13 @@ namespace RegisterConfirmWithoutAuth.Controllers
                 else
                 {
                     ViewBag.DynamicCode = "\r\n" +
-                    "                    An error occurred. Error: " + nodes2[0].InnerText;
+                    "                    An error occurred. Error: " + WebUtility.HtmlEncode(nodes2[0].InnerText);
                 }
             }
-            catch(Exception)
+            catch(Exception e)
             {
-
+                ViewBag.DynamicCode = "\r\n" +
+                "                    An error occurred. Error: " + WebUtility.HtmlEncode(e.Message);
             }
             
             return View();

@@ -16,13 +16,6 @@ namespace RegisterConfirmWithoutAuth.Controllers
 {
     public class TermURLController : Controller
     {
-        public static String username;
-        public static String password;
-        public static String vendorId;
-
-        public static String txcode;
-        public static String amount;
-
         private IConfiguration _configuration;
 
         public TermURLController(IConfiguration Configuration)
@@ -33,13 +26,20 @@ namespace RegisterConfirmWithoutAuth.Controllers
 		[HttpPost]
         public IActionResult index(String PaRes)
         {
+            String username = HttpContext.Session.GetString("Username");
+            String password = HttpContext.Session.GetString("Password");
+            String vendorId = HttpContext.Session.GetString("VendorID");
+
+            String txcode = HttpContext.Session.GetString("TxCode");
+            String amount = HttpContext.Session.GetString("Amount");
+
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12; // Stronger secure connection is required to connect to gateway.
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
                 UTF8Encoding encoding = new UTF8Encoding();
-                string requestString = "username=" + username;
-                requestString = requestString + "&password=" + password;
+                string requestString = "username=" + WebUtility.UrlEncode(username);
+                requestString = requestString + "&password=" + WebUtility.UrlEncode(password);
                 requestString = requestString + "&messageId=" + Guid.NewGuid().ToString();
                 requestString = requestString + "&ApiSignature=confirm";
 
@@ -58,7 +58,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
                 requestStream.Write(data, 0, data.Length);
                 requestStream.Close();
 
-                HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+                using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
                 
                 string responseString = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
                 
@@ -96,12 +96,13 @@ namespace RegisterConfirmWithoutAuth.Controllers
                 else
                 {
                     ViewBag.DynamicCode = "\r\n" +
-                    "                    An error occurred. Error: " + nodes2[0].InnerText;
+                    "                    An error occurred. Error: " + WebUtility.HtmlEncode(nodes2[0].InnerText);
                 }
             }
-            catch(Exception)
+            catch(Exception e)
             {
-
+                ViewBag.DynamicCode = "\r\n" +
+                "                    An error occurred. Error: " + WebUtility.HtmlEncode(e.Message);
             }
             
             return View();

@@ -33,8 +33,8 @@ namespace HostedPaymentsPage.Controllers
             string targetURI = _configuration["APIDetails:ServiceURL"];
 
 			HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(targetURI);
-			string postData = "username=" + HttpContext.Session.GetString("Username");
-			postData += "&password=" + HttpContext.Session.GetString("Password");
+			string postData = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+			postData += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
 			postData += "&messageId=" + System.Guid.NewGuid().ToString();
 			postData += "&ApiSignature=deactivaterecurringbilling";
 			postData += "&Data=" + WebUtility.UrlEncode(@"
@@ -52,9 +52,9 @@ namespace HostedPaymentsPage.Controllers
 			requestStream.Write(data, 0, data.Length);
 			requestStream.Close();
 
-			HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
+			using HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
 
-			StreamReader reader = new StreamReader(myResponse.GetResponseStream());
+			using StreamReader reader = new StreamReader(myResponse.GetResponseStream());
 			string responseFromServer = reader.ReadToEnd();
 
 			XmlDocument responseDocument = new XmlDocument();

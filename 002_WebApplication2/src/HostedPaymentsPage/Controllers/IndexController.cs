@@ -49,8 +49,8 @@ namespace HostedPaymentsPage.Controllers
             var encoding = new UTF8Encoding();
 
             // Create the XML to pass to the gateway
-            string PostData = "username=" + HttpContext.Session.GetString("Username");
-            PostData += "&password=" + HttpContext.Session.GetString("Password");
+            string PostData = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            PostData += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             // A new GUID on each post gives every message a distinct id.
             PostData += "&messageId=" + System.Guid.NewGuid().ToString() + "";
 
@@ -82,7 +82,7 @@ namespace HostedPaymentsPage.Controllers
             dataStream.Close();
 
             // Get Response from Request
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             // GetResponse throws a WebException on an error status, before the try block.
             string responseData = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
@@ -95,8 +95,7 @@ namespace HostedPaymentsPage.Controllers
             XmlNodeList TransResult = resDecoded.GetElementsByTagName("R1");
             XmlNodeList ErrorDetails = resDecoded.GetElementsByTagName("R2");
 
-            // If R1 or R2 is missing, reading InnerText throws, and the catch leaves DynamicCode
-            // unset.
+            // If R1 or R2 is missing, reading InnerText throws, and the catch shows the error.
             try
             {
                 
@@ -140,9 +139,11 @@ namespace HostedPaymentsPage.Controllers
             }
             
             // Fail Error
-            catch (Exception)
+            catch (Exception e)
             {
                 // Capture Error if one is return and do not stop the user (Debugging)
+                ViewBag.DynamicCode = @"
+                    An error occurred. Error: " + WebUtility.HtmlEncode(e.Message);
             }
             
             // Return to View

@@ -37,8 +37,8 @@ namespace CompletedPreAuth.Controllers
 
             var request =(HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
-            string postData = "username=" + HttpContext.Session.GetString("Username");
-            postData 		+= "&password=" + HttpContext.Session.GetString("Password");
+            string postData = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            postData 		+= "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             postData		+= "&messageId=" + Guid.NewGuid().ToString();
             postData 		+= "&ApiSignature=clear";
             // Each user value is HTML-encoded so markup cannot alter the XML, then the whole XML
@@ -61,7 +61,7 @@ namespace CompletedPreAuth.Controllers
             stream.Close();
             
             // GetResponse throws WebException when the gateway answers with an error status.
-            var response = (HttpWebResponse)request.GetResponse();
+            using var response = (HttpWebResponse)request.GetResponse();
             var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
             //Gets response from web server input xml string to XmlDocument.

@@ -22,13 +22,6 @@ namespace RegisterConfirmWithoutAuth.Controllers
             //Storing message for display on the page.
             ViewBag.Message = bankiFrame;
 
-            //Setting the static values for the term url to used in the confirm API request
-            TermURLController.username = HttpContext.Session.GetString("Username");
-            TermURLController.password = HttpContext.Session.GetString("Password");
-            TermURLController.vendorId = HttpContext.Session.GetString("VendorID");
-            TermURLController.txcode = HttpContext.Session.GetString("TxCode");
-            TermURLController.amount = HttpContext.Session.GetString("Amount");
-
             return View();
         }
     }

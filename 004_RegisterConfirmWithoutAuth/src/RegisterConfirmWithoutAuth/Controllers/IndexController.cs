@@ -25,7 +25,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
 
             //Requires transaction currency data, we've provided test data here.
             string acquirerCurrency = "978"; // ISO 4217 currency code for the transaction currency 
-            string termUrl = "http://localhost/SDK-PHP/RegisterConfirmClearProcess/RegisterConfirmWithoutAuth/NotificationHandler.php"; //Required: Termurl to be used in confirm request
+            string termUrl = Request.Scheme + "://" + Request.Host + "/TermURL/"; //Required: Termurl to be used in confirm request
             string cc_cardType = "MSA"; // Three letter card type code
             string cc_cardNumber = "5424320000000819"; //Test MasterCard number
             string cc_expMonth = "12"; // Numeric Representation Without the month, example December -> 12, January -> 1
@@ -42,8 +42,8 @@ namespace RegisterConfirmWithoutAuth.Controllers
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //Setup our standard API request
-            string requestContent = "username=" + HttpContext.Session.GetString("Username");
-            requestContent += "&password=" + HttpContext.Session.GetString("Password");
+            string requestContent = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            requestContent += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             requestContent += "&messageId=" + System.Guid.NewGuid().ToString();
             requestContent += "&ApiSignature=register";
             requestContent += "&Data=" + WebUtility.UrlEncode("" +
@@ -133,8 +133,8 @@ namespace RegisterConfirmWithoutAuth.Controllers
             var streamWriter = httpWebRequest.GetRequestStream();
             streamWriter.Write(data, 0, data.Length);
             streamWriter.Close();
-            HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-            var streamReader = new StreamReader(httpWebResponse.GetResponseStream());
+            using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            using var streamReader = new StreamReader(httpWebResponse.GetResponseStream());
             string httpResponse = streamReader.ReadToEnd();
 
             //Load our response into an XML document
@@ -193,7 +193,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             {
                 //Else an error was received
                 ViewBag.DynamicCode = "" +
-                "\r\n                <p><u>An error occurred.</u> Error: " + responseMsg[0].InnerText + "</p>";
+                "\r\n                <p><u>An error occurred.</u> Error: " + WebUtility.HtmlEncode(responseMsg[0].InnerText) + "</p>";
             }
 
             return View();

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Security;
 using System.Text;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using System.Xml;
@@ -11,13 +12,6 @@ namespace RegisterConfirmWithoutAuth.Controllers
 {
     public class TermURLController : Controller
     {
-        //Static variables to be used in this controller is required by the confirm request.
-        public static string username;
-        public static string password;
-        public static string vendorId;
-        public static string txcode;
-        public static string amount;
-
         private IConfiguration _configuration;
 
         public TermURLController(IConfiguration Configuration)
@@ -28,11 +22,18 @@ namespace RegisterConfirmWithoutAuth.Controllers
         [HttpPost]
         public IActionResult index(string PaRes)
         {
+            //Session variables of this user are required by the confirm request.
+            string username = HttpContext.Session.GetString("Username");
+            string password = HttpContext.Session.GetString("Password");
+            string vendorId = HttpContext.Session.GetString("VendorID");
+            string txcode = HttpContext.Session.GetString("TxCode");
+            string amount = HttpContext.Session.GetString("Amount");
+
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //Setup API Request
-            string requestContent = "username=" + username;
-            requestContent += "&password=" + password;
+            string requestContent = "username=" + WebUtility.UrlEncode(username);
+            requestContent += "&password=" + WebUtility.UrlEncode(password);
             requestContent += "&messageId=" + System.Guid.NewGuid().ToString();
             requestContent += "&ApiSignature=confirm";
             requestContent += "&Data=" + WebUtility.UrlEncode("" +
@@ -49,8 +50,8 @@ namespace RegisterConfirmWithoutAuth.Controllers
             var streamWriter = httpWebRequest.GetRequestStream();
             streamWriter.Write(data, 0, data.Length);
             streamWriter.Close();
-            HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-            var streamReader = new StreamReader(httpWebResponse.GetResponseStream());
+            using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            using var streamReader = new StreamReader(httpWebResponse.GetResponseStream());
             string httpResponse = streamReader.ReadToEnd();
 
             //Load our response into an XML document
@@ -95,7 +96,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             {
                 //Else an error was received
                 ViewBag.DynamicCode = "" +
-                "\r\n                <p><u>An error occurred.</u> Error: " + responseMsg[0].InnerText + "</p>";
+                "\r\n                <p><u>An error occurred.</u> Error: " + WebUtility.HtmlEncode(responseMsg[0].InnerText) + "</p>";
             }
 
             return View();

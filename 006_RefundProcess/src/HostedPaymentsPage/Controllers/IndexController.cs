@@ -4,6 +4,7 @@ using Microsoft.Extensions.Configuration;
 using System;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -34,15 +35,15 @@ namespace HostedPaymentsPage.Controllers
             HttpContext.Session.SetString("NotificationURL", _configuration["APIDetails:NotificationURL"]);
 
             HttpWebRequest PaymentRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
-            string PRParams = "username=" + HttpContext.Session.GetString("Username");
-            PRParams += "&password=" + HttpContext.Session.GetString("Password");
+            string PRParams = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            PRParams += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
 
             PRParams += "&messageId=" + Guid.NewGuid().ToString();
             PRParams += "&ApiSignature=refund";
             PRParams += "&Data=" + WebUtility.UrlEncode(@"<R>
-	            <R1>" + TxCode + @"</R1>
-	            <R2>" + TotalAmount + @"</R2>
-	            <R3>" + Reason + @"</R3>
+	            <R1>" + SecurityElement.Escape(TxCode) + @"</R1>
+	            <R2>" + SecurityElement.Escape(TotalAmount) + @"</R2>
+	            <R3>" + SecurityElement.Escape(Reason) + @"</R3>
                 <R4>" + HttpContext.Session.GetString("VendorID") + @"</R4>
                 <R5>" + HttpContext.Session.GetString("NotificationURL") + @"</R5>
             </R>");
@@ -55,7 +56,7 @@ namespace HostedPaymentsPage.Controllers
             PRStreamWriter.Write(buffer, 0, buffer.Length);
             PRStreamWriter.Close();
 
-            HttpWebResponse PRResponse = (HttpWebResponse)PaymentRequest.GetResponse();
+            using HttpWebResponse PRResponse = (HttpWebResponse)PaymentRequest.GetResponse();
             string responseString = new StreamReader(PRResponse.GetResponseStream()).ReadToEnd();
 
             //Process the response

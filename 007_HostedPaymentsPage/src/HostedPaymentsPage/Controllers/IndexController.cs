@@ -48,8 +48,8 @@ namespace HostedPaymentsPage.Controllers
             UTF8Encoding encoding = new UTF8Encoding();
 
             //The API 'Username' and 'Password' are read from the session, filled from the configuration above
-            string postData = "username=" + HttpContext.Session.GetString("Username");
-            postData += "&password=" + HttpContext.Session.GetString("Password");
+            string postData = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            postData += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             // A fresh message id per request, so a retried post is never sent with the same id.
             postData += "&messageId=" + Guid.NewGuid().ToString();
             postData += @"&ApiSignature=registerpaybytoken";
@@ -88,8 +88,8 @@ namespace HostedPaymentsPage.Controllers
             newStream.Close();
 
             //Read the response from daldeLia
-            HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
-            StreamReader reader = new StreamReader(response.GetResponseStream());
+            using HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
+            using StreamReader reader = new StreamReader(response.GetResponseStream());
             string result = reader.ReadToEnd();
 
             //Load the result as an XML document
@@ -115,7 +115,7 @@ namespace HostedPaymentsPage.Controllers
             {
                 //If the response isn't 'OK' then return the daldeLia error message
                 ViewBag.DynamicCode = @"
-                <p><u>An error occurred.</u> Error: " + ErrorMessage[0].InnerText + @"</p>
+                <p><u>An error occurred.</u> Error: " + WebUtility.HtmlEncode(ErrorMessage[0].InnerText) + @"</p>
                 <button onclick='window.location = ""/""'>Home</button>";
             }
             return View();

@@ -39,8 +39,8 @@ namespace HostedPaymentsPage.Controllers
             var data = new UTF8Encoding();
 
             //Define message parameters
-            var postData = "username=" + HttpContext.Session.GetString("Username");
-            postData += "&password=" + HttpContext.Session.GetString("Password");
+            var postData = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            postData += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             // messageId is a separate GUID per request, distinct from the token GUID sent in R1.
             postData += "&messageId=" + Guid.NewGuid().ToString();
             postData += "&ApiSignature=registertoken";
@@ -78,7 +78,7 @@ namespace HostedPaymentsPage.Controllers
             postStream.Close();
 
             //Get response
-            HttpWebResponse response = (HttpWebResponse)xmlHttpRequest.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)xmlHttpRequest.GetResponse();
 
             //Get response data string
             var stResponse = new StreamReader(response.GetResponseStream()).ReadToEnd();
@@ -101,9 +101,9 @@ namespace HostedPaymentsPage.Controllers
             else
             {
                 // On failure, R2 holds the gateway's error text, which is inserted into the page
-                // unchanged.
+                // HTML-encoded.
                 ViewBag.DynamicCode = @"
-                <p><u>An error occurred.</u> Error: " + R2Node[0].InnerText + @"</p>
+                <p><u>An error occurred.</u> Error: " + WebUtility.HtmlEncode(R2Node[0].InnerText) + @"</p>
                 <button onclick='window.location = ""/""'>Home</button>";
             }
 

@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security;
 using System.Text;
 using Microsoft.Extensions.Configuration;
 using System.Xml;
@@ -51,7 +52,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             //Generate a New TxCode By Every New Transaction
             HttpContext.Session.SetString("TxCode", Guid.NewGuid().ToString());
 
-            HttpContext.Session.SetString("Amount", TotalAmount);
+            HttpContext.Session.SetString("Amount", TotalAmount ?? "");
 
             #endregion
 
@@ -64,15 +65,15 @@ namespace RegisterConfirmWithoutAuth.Controllers
 
             // POST required values
 
-            string poststr = "username=" + HttpContext.Session.GetString("Username");
-            poststr += "&password=" + HttpContext.Session.GetString("Password");
+            string poststr = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+            poststr += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
             poststr += "&messageId=" + Guid.NewGuid();
             poststr += "&ApiSignature=register";
             poststr += "&Data=" + WebUtility.UrlEncode(@"
             <R>
 	            <R1>C</R1>
 		        <R2>" + HttpContext.Session.GetString("TxCode") + @"</R2>
-		        <R3>" + HttpContext.Session.GetString("Amount") + @"</R3>
+		        <R3>" + SecurityElement.Escape(HttpContext.Session.GetString("Amount")) + @"</R3>
 		        <R4>0</R4>
 		        <R5>eCOMM</R5>
 		        <R6>C-Sharp</R6>
@@ -135,7 +136,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             #region Submit Web Request
 
             //Retrieve Web Response
-            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
             string s = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
 
             XmlDocument xml = new XmlDocument();
@@ -213,7 +214,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
 		                <br>
 		                <b>Error Code</b>: <u>" + R1[0].InnerText + @"</u>
 		                <br>
-		                <b>Error Description</b>: <u>" + R2[0].InnerText + @"</u>
+		                <b>Error Description</b>: <u>" + WebUtility.HtmlEncode(R2[0].InnerText) + @"</u>
 	                </p>
                 </div>
                 <button onclick='window.location = window.location.href.split(""?"")[0];'>Home</button>";

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
 using System.Xml;
 using Microsoft.AspNetCore.Http;
@@ -41,13 +42,13 @@ namespace RegisterConfirmWithoutAuth.Controllers
 
             // POST required values
 
-            string poststr = "username=" + username;
-            poststr += "&password=" + password;
+            string poststr = "username=" + WebUtility.UrlEncode(username);
+            poststr += "&password=" + WebUtility.UrlEncode(password);
             poststr += "&messageId=" + Guid.NewGuid();
             poststr += "&ApiSignature=confirm";
             poststr += "&Data=" + WebUtility.UrlEncode(@"
             <R>
-                <R1>" + PaRes + @"</R1>
+                <R1>" + SecurityElement.Escape(PaRes) + @"</R1>
                 <R2>" + txcode + @"</R2>
                 <R3>" + vendorId + @"</R3>
             </R>");
@@ -68,7 +69,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             #region Submit Web Request
 
             //Retrieve Web Response
-            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
             string s = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
 
             XmlDocument xml = new XmlDocument();
@@ -105,7 +106,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
 		                <br>
 		                <b>Error Code</b>: <u>" + R1[0].InnerText + @"</u>
 		                <br>
-		                <b>Error Description</b>: <u>" + R2[0].InnerText + @"</u>
+		                <b>Error Description</b>: <u>" + WebUtility.HtmlEncode(R2[0].InnerText) + @"</u>
 	                </p>
                 </div>";
             }

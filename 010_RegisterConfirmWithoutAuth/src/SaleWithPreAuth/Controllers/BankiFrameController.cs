@@ -16,11 +16,6 @@ namespace SaleWithPreAuth.Controllers
             };
             ViewBag.Message = nliModel;
 
-            TermURLController.username = HttpContext.Session.GetString("Username");
-            TermURLController.password = HttpContext.Session.GetString("Password");
-            TermURLController.vendorId = HttpContext.Session.GetString("VendorID");
-            TermURLController.txcode = HttpContext.Session.GetString("TxCode");
-
             return View();
         }
     }

@@ -1,8 +1,10 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.IO;
 using System.Net;
+using System.Security;
 using System.Text;
 using System.Xml;
 
@@ -10,11 +12,6 @@ namespace SaleWithPreAuth.Controllers
 {
     public class TermURLController : Controller
     {
-        public static string username;
-        public static string password;
-        public static string vendorId;
-        public static string txcode;
-
         private IConfiguration _configuration;
 
         public TermURLController(IConfiguration Configuration)
@@ -25,18 +22,23 @@ namespace SaleWithPreAuth.Controllers
         [HttpPost]
         public IActionResult index(string PaRes)
         {
+            string username = HttpContext.Session.GetString("Username");
+            string password = HttpContext.Session.GetString("Password");
+            string vendorId = HttpContext.Session.GetString("VendorID");
+            string txcode = HttpContext.Session.GetString("TxCode");
+
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(
                 _configuration["APIDetails:ServiceURL"]
             );
 
-            string POST_DATA = "username=" + username;
-            POST_DATA += "&password=" + password;
+            string POST_DATA = "username=" + WebUtility.UrlEncode(username);
+            POST_DATA += "&password=" + WebUtility.UrlEncode(password);
             POST_DATA += "&messageId=" + Guid.NewGuid().ToString();
             POST_DATA += "&ApiSignature=confirm";
             POST_DATA += "&Data=" + 
                         WebUtility.UrlEncode(
                             "\r\n            <R>\r\n" +
-                            "                <R1>" + PaRes + "</R1>\r\n" +
+                            "                <R1>" + SecurityElement.Escape(PaRes) + "</R1>\r\n" +
                             "                <R2>" + txcode + "</R2>\r\n" +
                             "                <R3>" + vendorId + "</R3>\r\n" +
                             "            </R>"
@@ -51,7 +53,7 @@ namespace SaleWithPreAuth.Controllers
             requestStream.Write(data, 0, data.Length);
             requestStream.Close();
 
-            HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
            
             string responseString = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
 
@@ -90,7 +92,7 @@ namespace SaleWithPreAuth.Controllers
 		        "\t\t                <br>\r\n" +
 		        "\t\t                <b>Error Code</b>: <u>" + responseCode[0].InnerText +"</u>\r\n" +
 		        "\t\t                <br>\r\n" +
-		        "\t\t                <b>Error Description</b>: <u>" + responseDescription[0].InnerText +"</u>\r\n" +
+		        "\t\t                <b>Error Description</b>: <u>" + WebUtility.HtmlEncode(responseDescription[0].InnerText) +"</u>\r\n" +
 	            "\t                </p>\r\n" +
                 "                </div>";
             }

@@ -16,11 +16,6 @@ namespace SaleWithDCC.Controllers
             model.MD = HttpContext.Session.GetString("R5");
             ViewBag.Message = model;
 
-            TermURLController.username = HttpContext.Session.GetString("Username");
-            TermURLController.password = HttpContext.Session.GetString("Password");
-            TermURLController.vendorId = HttpContext.Session.GetString("VendorID");
-            TermURLController.txcode = HttpContext.Session.GetString("TxCode");
-
             return View();
         }
     }

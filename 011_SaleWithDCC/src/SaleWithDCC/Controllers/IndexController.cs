@@ -49,8 +49,8 @@ namespace SaleWithDCC.Controllers
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             // assembles the latest DCC Rate
-            string dcc_request_postdata = "username=" + _configuration["APIDetails:Username"];
-            dcc_request_postdata += "&password=" + _configuration["APIDetails:Password"];
+            string dcc_request_postdata = "username=" + WebUtility.UrlEncode(_configuration["APIDetails:Username"]);
+            dcc_request_postdata += "&password=" + WebUtility.UrlEncode(_configuration["APIDetails:Password"]);
             dcc_request_postdata += "&messageId=" + Guid.NewGuid().ToString();
             dcc_request_postdata += "&ApiSignature=DccQuery";
             // TotalAmount is XML-escaped before being inserted, so characters such as '<' or '&'
@@ -75,7 +75,7 @@ namespace SaleWithDCC.Controllers
             postStream.Close();
 
             // Get Response
-            HttpWebResponse cresponse = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse cresponse = (HttpWebResponse)request.GetResponse();
             // GetResponse throws a WebException for non-success HTTP statuses, so only responses
             // with a success status reach the XML parsing.
             string responseContent = new StreamReader(cresponse.GetResponseStream()).ReadToEnd();
@@ -103,8 +103,8 @@ namespace SaleWithDCC.Controllers
                 //driven by api acquiring stage. Staging Area
                 HttpWebRequest register = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
-                string post_data = "username=" + HttpContext.Session.GetString("Username");
-                post_data += "&password=" + HttpContext.Session.GetString("Password");
+                string post_data = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
+                post_data += "&password=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Password"));
                 post_data += "&messageId=" + Guid.NewGuid().ToString();
                 post_data += "&ApiSignature=register";
                 post_data += "&Data=" + WebUtility.UrlEncode(@"
@@ -169,7 +169,7 @@ namespace SaleWithDCC.Controllers
                 regpostStream.Close();
 
                 // Get Response
-                HttpWebResponse Registerresponse = (HttpWebResponse)register.GetResponse();
+                using HttpWebResponse Registerresponse = (HttpWebResponse)register.GetResponse();
                 string RegisterresponseContent = new StreamReader(Registerresponse.GetResponseStream()).ReadToEnd();
 
                 XmlDocument reg_doc = new XmlDocument();
@@ -246,7 +246,7 @@ namespace SaleWithDCC.Controllers
 		                    <br>
 		                    <b>Error Code</b>: <u>" + reg_r1[0].InnerText + @"</u>
 		                    <br>
-		                    <b>Error Description</b>: <u>" + reg_r2[0].InnerText + @"</u>
+		                    <b>Error Description</b>: <u>" + WebUtility.HtmlEncode(reg_r2[0].InnerText) + @"</u>
 	                    </p>
                     </div>
                     <button onclick='window.location = window.location.href.split(""?"")[0];'>Home</button>";
@@ -262,7 +262,7 @@ namespace SaleWithDCC.Controllers
 		                <br>
 		                <b>Error Code</b>: <u>" + r1[0].InnerText + @"</u>
 		                <br>
-		                <b>Error Description</b>: <u>" + r2[0].InnerText + @"</u>
+		                <b>Error Description</b>: <u>" + WebUtility.HtmlEncode(r2[0].InnerText) + @"</u>
 	                </p>
                 </div>
                 <button onclick='window.location = window.location.href.split(""?"")[0];'>Home</button>";

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Xml;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 
@@ -9,11 +10,6 @@ namespace SaleWithDCC.Controllers
 {
     public class TermURLController : Controller
     {
-        public static string username;
-        public static string password;
-        public static string vendorId;
-        public static string txcode;
-
         private IConfiguration _configuration;
 
         public TermURLController(IConfiguration Configuration)
@@ -24,6 +20,10 @@ namespace SaleWithDCC.Controllers
         [HttpPost]
         public IActionResult index(string PaRes)
         {
+            string username = HttpContext.Session.GetString("Username");
+            string password = HttpContext.Session.GetString("Password");
+            string vendorId = HttpContext.Session.GetString("VendorID");
+            string txcode = HttpContext.Session.GetString("TxCode");
 
             HttpWebRequest httpwebrequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
@@ -31,8 +31,8 @@ namespace SaleWithDCC.Controllers
              * Creating Request Body
              */
 
-            string requestbody = "username=" + TermURLController.username;
-            requestbody = requestbody + "&password=" + TermURLController.password;
+            string requestbody = "username=" + WebUtility.UrlEncode(username);
+            requestbody = requestbody + "&password=" + WebUtility.UrlEncode(password);
             requestbody = requestbody + "&messageId=" + System.Guid.NewGuid().ToString();
 
             requestbody += "&ApiSignature=confirm";
@@ -40,8 +40,8 @@ namespace SaleWithDCC.Controllers
             requestbody = requestbody + "&Data=" + System.Net.WebUtility.UrlEncode(@"
             <R>
                 <R1>" + System.Security.SecurityElement.Escape(PaRes) + @"</R1>
-                <R2>" + System.Security.SecurityElement.Escape(TermURLController.txcode) + @"</R2>
-                <R3>" + System.Security.SecurityElement.Escape(TermURLController.vendorId) + @"</R3>
+                <R2>" + System.Security.SecurityElement.Escape(txcode) + @"</R2>
+                <R3>" + System.Security.SecurityElement.Escape(vendorId) + @"</R3>
             </R>");
 
             httpwebrequest.Method = "POST";
@@ -59,7 +59,7 @@ namespace SaleWithDCC.Controllers
              *  Geting response
              */
 
-            HttpWebResponse response = (HttpWebResponse)httpwebrequest.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)httpwebrequest.GetResponse();
             string xmlRes = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
             XmlDocument XmlResObj = new XmlDocument();
@@ -114,7 +114,7 @@ namespace SaleWithDCC.Controllers
 		                <br>
 		                <b>Error Code</b>: <u>" + RTCodeList[0].InnerText + @"</u>
 		                <br>
-		                <b>Error Description</b>: <u>" + RTextList[0].InnerText + @"</u>
+		                <b>Error Description</b>: <u>" + WebUtility.HtmlEncode(RTextList[0].InnerText) + @"</u>
 	                </p>
                 </div>";
             }
