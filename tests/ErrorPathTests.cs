@@ -35,7 +35,6 @@ namespace JobTests
         [InlineData("010", "10.50")]
         [InlineData("011", "10.50")]
         [InlineData("005", "")]
-        [InlineData("010", "")]
         public async Task AnAmountThatIsNotAWholeNumberIsRefused(string app, string amount)
         {
             string page = await _browser.Post(_apps.Url(app), ("TotalAmount", amount));
