@@ -32,13 +32,13 @@ namespace RegisterConfirmWithoutAuth.Controllers
             ViewBag.FormVisible = true;
 
             //Sample data not to be actually used in your post but used for the example.
-            var A1 = "978";
-            var A3 = "ms";
+            var transactionCurrency = "978";
+            var cardType = "ms";
 
-            var A11 = "5424320000000819";
-            var A12 = "12";
-            var A13 = "2020";
-            var A14 = "001";
+            var cardNumber = "5424320000000819";
+            var expiryMonth = "12";
+            var expiryYear = "2020";
+            var securityCode = "001";
 
             #region Variables Setup
 
@@ -86,13 +86,13 @@ namespace RegisterConfirmWithoutAuth.Controllers
 		        <R13>IE</R13>
 		        <R14>0790000000000</R14>
 
-		        <R15>" + A3 + @"</R15>
-		        <R16>" + A11 + @"</R16>
-		        <R17>" + A12 + @"</R17>
-		        <R18>" + A13 + @"</R18>
-		        <R19>" + A14 + @"</R19>
+		        <R15>" + cardType + @"</R15>
+		        <R16>" + cardNumber + @"</R16>
+		        <R17>" + expiryMonth + @"</R17>
+		        <R18>" + expiryYear + @"</R18>
+		        <R19>" + securityCode + @"</R19>
 
-		        <R20>" + A1 + @"</R20>
+		        <R20>" + transactionCurrency + @"</R20>
 		        <R21>0</R21>
 
 		        <R22>eCOMM</R22>
