@@ -70,10 +70,10 @@ namespace RegisterConfirmWithoutAuth.Controllers
 
             //Retrieve Web Response
             using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
-            string s = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+            string responseString = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
 
             XmlDocument xml = new XmlDocument();
-            xml.LoadXml(s);
+            xml.LoadXml(responseString);
 
             XmlNodeList R1 = xml.GetElementsByTagName("R1");
             XmlNodeList R2 = xml.GetElementsByTagName("R2");
