@@ -12,12 +12,6 @@ namespace RegisterConfirmWithoutAuth.Controllers
 {
     public class TermURLController : Controller
     {
-        public static string username;
-        public static string password;
-        public static string vendorId;
-        public static string txcode;
-        public static string amount;
-
         private IConfiguration _configuration;
 
         public TermURLController(IConfiguration Configuration)
