@@ -9,13 +9,13 @@ namespace RegisterConfirmWithoutAuth.Controllers
         public IActionResult Index()
         {
             //Read The Info From The Session
-            var curval = new BankiFrame
+            var model = new BankiFrame
             {
                 ACSURL = HttpContext.Session.GetString("R3"),
                 PAReq = HttpContext.Session.GetString("R4"),
                 MD = HttpContext.Session.GetString("R5")
             };
-            ViewBag.Message = curval;
+            ViewBag.Message = model;
 
             return View();
         }

@@ -8,13 +8,13 @@ namespace SaleWithPreAuth.Controllers
     {
         public IActionResult Index()
         {
-            var nliModel = new BankiFrame()
+            var model = new BankiFrame()
             {
                 ACSURL = HttpContext.Session.GetString("R3"),
                 PAReq = HttpContext.Session.GetString("R4"),
                 MD = HttpContext.Session.GetString("R5")
             };
-            ViewBag.Message = nliModel;
+            ViewBag.Message = model;
 
             return View();
         }
