@@ -36,9 +36,9 @@ namespace RegisterConfirmWithoutAuth.Controllers
 
             // The below variables are used for testing purposes.
             // Please Change These Values.
-            // But be aware if you change MCC you will
+            // But be aware if you change the card type you will
             // need to populate all of these Values below
-            String Mcc = "MSA"; // Vendor Business Indentifier
+            String CardType = "MSA"; // Card Type
             String CardNumber = "5424320000000819"; // Card Number
             String CardExpMonth = "12"; // Card Expiry Month (Inluding Leading Zero)
             String CardExpYear = "2018"; // Card Expiry Year 
@@ -79,7 +79,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
             "\t\t    <R13>IE</R13>\r\n" +
             "\t\t    <R14>0123456789000</R14>\r\n\r\n" +
 
-            "\t\t    <R15>" + Mcc + "</R15>\r\n" +
+            "\t\t    <R15>" + CardType + "</R15>\r\n" +
             "\t\t    <R16>" + CardNumber + "</R16>\r\n" +
             "\t\t    <R17>" + CardExpMonth + "</R17>\r\n" +
             "\t\t    <R18>" + CardExpYear + "</R18>\r\n" +

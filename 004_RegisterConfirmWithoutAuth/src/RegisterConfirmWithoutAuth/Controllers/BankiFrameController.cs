@@ -11,7 +11,7 @@ namespace RegisterConfirmWithoutAuth.Controllers
         //Action for the BankiFrame view, displays the iframe that lets the user visit the bank website, and sets the view data values.
         public IActionResult Index()
         {
-            //Binding the acsUrl, Cavv and Md to the returned register API response.
+            //Binding the acsUrl, PaReq and Md to the returned register API response.
             var bankiFrame = new BankiFrame
             {
                 ACSURL = HttpContext.Session.GetString("R3"),

@@ -151,11 +151,11 @@ namespace RegisterConfirmWithoutAuth.Controllers
             {
                 //Fetch the card data
                 XmlNodeList acsUrl = responseDoc.GetElementsByTagName("R3");
-                XmlNodeList cavv = responseDoc.GetElementsByTagName("R4");
+                XmlNodeList paReq = responseDoc.GetElementsByTagName("R4");
                 XmlNodeList md = responseDoc.GetElementsByTagName("R5");
                 //Assign these values to session variables to be redirected to the BankIframeController
                 HttpContext.Session.SetString("R3", acsUrl[0].InnerText);
-                HttpContext.Session.SetString("R4", cavv[0].InnerText);
+                HttpContext.Session.SetString("R4", paReq[0].InnerText);
                 HttpContext.Session.SetString("R5", md[0].InnerText);
 
                 //Return Dynamic code to redirect to the BankIframeController for display.

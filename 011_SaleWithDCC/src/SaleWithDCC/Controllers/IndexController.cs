@@ -30,7 +30,7 @@ namespace SaleWithDCC.Controllers
             ViewBag.FormVisible = true;
 
             const string Currency = "978";
-            const string Desc = "ms";
+            const string CardType = "ms";
             const string PAN = "5424320000000819";
             const string ExpMonth = "12";
             const string ExpYear = "2020";
@@ -124,7 +124,7 @@ namespace SaleWithDCC.Controllers
 		            <R13>IE</R13>
 		            <R14>0100000000000</R14>
 
-		            <R15>" + Desc + @"</R15>
+		            <R15>" + CardType + @"</R15>
 		            <R16>" + PAN + @"</R16>
 		            <R17>" + ExpMonth + @"</R17>
 		            <R18>" + ExpYear + @"</R18>
