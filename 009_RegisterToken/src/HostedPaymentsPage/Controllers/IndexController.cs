@@ -36,7 +36,7 @@ namespace HostedPaymentsPage.Controllers
             HttpWebRequest xmlHttpRequest = (HttpWebRequest)WebRequest.Create(_configuration["APIDetails:ServiceURL"]);
 
             //Encode UTF8
-            var data = new UTF8Encoding();
+            var encoding = new UTF8Encoding();
 
             //Define message parameters
             var postData = "username=" + WebUtility.UrlEncode(HttpContext.Session.GetString("Username"));
@@ -62,7 +62,7 @@ namespace HostedPaymentsPage.Controllers
             </R>");
 
             //Encode request
-            var encData = data.GetBytes(postData);
+            var encData = encoding.GetBytes(postData);
 
             //Define request parameters
             xmlHttpRequest.Method = "POST";
